@@ -163,8 +163,7 @@ namespace Elsabex
         {
             var sb = new StringBuilder("[");
             bool first = true;
-            var names = EnumPrinterNames();
-            foreach (string name in names)
+            foreach (string name in EnumPrinterNames())
             {
                 if (!first) sb.Append(',');
                 first = false;
