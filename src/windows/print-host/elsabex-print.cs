@@ -36,7 +36,7 @@ namespace Elsabex
                         return 0;
                     case "bt-list":
                         RequireArgs(args, 0, "bt-list");
-                        WriteStdout(BluetoothPorts.ListRowsJson());
+                        WriteStdout(BluetoothPorts.ListPortsJson());
                         return 0;
                     case "bt-print":
                         RequireArgs(args, 2, "bt-print <COMn> <archivo>");
@@ -222,7 +222,7 @@ namespace Elsabex
 
     internal static class BluetoothPorts
     {
-        public static string ListRowsJson()
+        public static string ListPortsJson()
         {
             var sb = new StringBuilder("[");
             bool first = true;
